@@ -39,8 +39,18 @@ public sealed class LauncherSettings
     {
         StratixPaths.EnsureDirectories();
         var settings = new LauncherSettings();
+        // A malformed file, from a hand edit or a partial write, falls back to the defaults, which
+        // Save then writes over it.
         if (File.Exists(StratixPaths.SettingsFile))
-            settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(StratixPaths.SettingsFile), JsonOptions) ?? settings;
+        {
+            try
+            {
+                settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(StratixPaths.SettingsFile), JsonOptions) ?? settings;
+            }
+            catch (JsonException)
+            {
+            }
+        }
         // A saved manifest URL pointing at the old legacy host and path is replaced with the
         // built-in default.
         if (string.IsNullOrWhiteSpace(settings.UpdateManifestUrl))

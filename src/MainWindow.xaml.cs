@@ -96,6 +96,7 @@ namespace StratixLauncher
             try
             {
                 await launcherService.LaunchAsync(cancellationTokenSource.Token);
+                PlayButton.IsEnabled = true;
                 // Closing here cancels the shared token, so anything still using it after the
                 // launch returns is cancelled too.
                 if (!settings.KeepLauncherOpen)

@@ -76,5 +76,9 @@ public sealed class LauncherJobTests
 
         Assert.Equal(2048, loaded.MemoryMiB);
         Assert.True(loaded.KeepLauncherOpen);
+
+        // A partly written file starts the launcher with the defaults instead of failing.
+        File.WriteAllText(StratixPaths.SettingsFile, "{ \"MemoryMiB\": 2048,");
+        Assert.Equal(1024, LauncherSettings.Load().MemoryMiB);
     }
 }
