@@ -39,8 +39,6 @@ public sealed class LauncherSettings
     {
         StratixPaths.EnsureDirectories();
         var settings = new LauncherSettings();
-        // A malformed file, from a hand edit or a partial write, falls back to the defaults, which
-        // Save then writes over it.
         if (File.Exists(StratixPaths.SettingsFile))
         {
             try
@@ -49,6 +47,8 @@ public sealed class LauncherSettings
             }
             catch (JsonException)
             {
+                // A malformed file, from a hand edit or a partial write, falls back to the defaults,
+                // which Save then writes over it.
             }
         }
         // A saved manifest URL pointing at the old legacy host and path is replaced with the
