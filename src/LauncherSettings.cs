@@ -31,8 +31,7 @@ public sealed class LauncherSettings
     public int MemoryMiB { get; set; } = 1024;
     public string UpdateManifestUrl { get; set; } = DefaultUpdateManifestUrl;
     public int JavaMajorVersion { get; set; } = 24;
-    public string JavaReleaseApiUrl { get; set; } =
-        "https://api.adoptium.net/v3/assets/latest/24/hotspot?architecture=x64&image_type=jdk&os=windows&vendor=eclipse";
+    public string JavaReleaseApiUrl { get; set; } = DefaultJdkReleaseApiUrl;
     public bool KeepLauncherOpen { get; set; }
 
     public static LauncherSettings Load()
