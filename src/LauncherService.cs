@@ -117,10 +117,10 @@ public sealed class LauncherService
             ClientManifest manifest = await GetClientManifestAsync(cancellationToken);
             // An installed client counts as current only if its hash equals the manifest hash. The
             // comparison ignores case because ComputeHashAsync returns upper-case hex.
-            bool existing = HasValidClient() &&
+            bool clientIsCurrent = HasValidClient() &&
                 string.Equals(await ComputeHashAsync(StratixPaths.ClientFile, cancellationToken),
                     manifest.ClientSha256, StringComparison.OrdinalIgnoreCase);
-            if (!existing)
+            if (!clientIsCurrent)
             {
                 string downloadPath = StratixPaths.ClientFile + ".download";
                 await DownloadFileAsync(manifest.ClientUri, downloadPath, progress, "Downloading update", 0.72, 0.94, cancellationToken);
