@@ -54,7 +54,7 @@ namespace StratixLauncher
             {
                 LauncherLog.Write($"startup failed: {exception}");
                 UpdateProgress(new LauncherProgress("Update failed", exception.Message, 0));
-                System.Windows.MessageBox.Show("Stratix could not prepare the game. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Stratix could not prepare the game. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -79,7 +79,7 @@ namespace StratixLauncher
             {
                 LauncherLog.Write($"repair failed: {exception}");
                 UpdateProgress(new LauncherProgress("Repair failed", exception.Message, 0));
-                System.Windows.MessageBox.Show("Stratix could not repair its files. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Stratix could not repair its files. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -108,7 +108,7 @@ namespace StratixLauncher
             {
                 LauncherLog.Write($"client launch failed: {exception}");
                 UpdateProgress(new LauncherProgress("Launch failed", exception.Message, 1));
-                System.Windows.MessageBox.Show("Stratix could not start. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Stratix could not start. " + exception.Message, "Stratix", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

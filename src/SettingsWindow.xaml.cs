@@ -21,7 +21,7 @@ namespace StratixLauncher
             // settings unchanged; for example 16384 or "2g" is rejected.
             if (!int.TryParse(MemoryTextBox.Text, out int memory) || memory < 512 || memory > 8192)
             {
-                System.Windows.MessageBox.Show("Choose memory between 512 MiB and 8192 MiB.", "Stratix Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Choose memory between 512 MiB and 8192 MiB.", "Stratix Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
